@@ -1,0 +1,8 @@
+namespace Sparresan.ScreenSaver;
+
+using System.Windows.Forms;
+
+/// <summary>
+/// Selects which of the listed startup behaviours the program runs.
+/// </summary>
+internal enum LaunchMode { Settings, Saver, Preview, Test, Verify }
