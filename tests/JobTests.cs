@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Globalization;
+using System.Text.Json;
 using System.Windows.Forms;
 using Xunit;
 
@@ -64,6 +66,58 @@ public class JobTests
         finally { File.Delete(file); }
     }
 
+    [Fact]
+    public void WindowTestShowsThePageUntilEscape()
+    {
+        string data = RuleTests.TempDirectory();
+        using var saver = Start(data, "/test");
+        WaitForLog(data, " ready WebView2=");
+        Press(@"\(Escape to close\)$", "Escape");
+        Assert.True(saver.WaitForExit(30000));
+        Assert.Equal(0, saver.ExitCode);
+        Assert.Contains("escape window", RunLog(data));
+        Assert.False(ChromiumRuns(data));
+    }
+
+    [Fact]
+    public void SelfTestSeeksThroughTheLoopAndPasses()
+    {
+        string data = RuleTests.TempDirectory(), evidence = RuleTests.TempDirectory();
+        File.WriteAllText(Path.Combine(evidence, "settings.json"), """{"version":1,"settings":{"monthly":1500,"initial":20000,"start_age":20,"annual":7}}""");
+        using var saver = Start(data, "/verify", evidence);
+        Assert.True(saver.WaitForExit(180000));
+        Assert.Equal(0, saver.ExitCode);
+        using var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(evidence, "result.json")));
+        Assert.True(result.RootElement.GetProperty("passed").GetBoolean());
+        Assert.Equal(13, Directory.GetFiles(evidence, "frame-*.png").Length);
+        // At 30 s the age is 43: 276 months of saving from 20.
+        double growth = Math.Pow(1.07, 1.0 / 12), grown = Math.Pow(growth, 276);
+        long capital = (long)Math.Round(20000 * grown + 1500 * (grown - 1) / (growth - 1));
+        var state = result.RootElement.GetProperty("evidence")[6];
+        Assert.Equal(30, state.GetProperty("time").GetDouble());
+        Assert.Equal(capital.ToString("#,0", new NumberFormatInfo { NumberGroupSeparator = " " }) + " SEK", state.GetProperty("capital").GetString());
+        Assert.Equal("Saved", state.GetProperty("settingsStatus").GetString());
+        Assert.False(ChromiumRuns(data));
+    }
+
+    [Fact]
+    public void StartupWithoutThePageFailsWithOneAndSaysWhy()
+    {
+        string program = RuleTests.TempDirectory(), data = RuleTests.TempDirectory();
+        foreach (string file in Directory.GetFiles(AppContext.BaseDirectory).Where(x => !x.Contains("Tests")))
+            File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+        foreach (string folder in new[] { "assets", "content" })
+        {
+            Directory.CreateDirectory(Path.Combine(program, folder));
+            foreach (string file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, folder)).Where(x => !x.EndsWith("index.html")))
+                File.Copy(file, Path.Combine(program, folder, Path.GetFileName(file)));
+        }
+        using var saver = Start(data, Path.Combine(program, "Sparresan.ScreenSaver.exe"), "/test");
+        Assert.True(saver.WaitForExit(60000));
+        Assert.Equal(1, saver.ExitCode);
+        Assert.Contains("ERROR startup FileNotFoundException: content/index.html saknas", RunLog(data));
+    }
+
     private static IEnumerable<string> Texts(Control control) => control.Controls.Cast<Control>().SelectMany(Texts).Prepend(control.Text);
 
     /// <summary>
@@ -71,16 +125,41 @@ public class JobTests
     /// </summary>
     internal static Process Start(string data, params string[] args)
     {
-        var info = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(Program).Select(x => "\"" + x + "\""))) { UseShellExecute = false };
+        if (!args[0].EndsWith(".exe")) args = [Program, .. args];
+        var info = new ProcessStartInfo("mono", string.Join(" ", args.Select(x => "\"" + x + "\""))) { UseShellExecute = false };
         info.EnvironmentVariables["XDG_DATA_HOME"] = data;
         return Process.Start(info)!;
     }
+
+    internal static string RunLog(string data)
+    {
+        string folder = Path.Combine(data, "NormeRel", "SparresanScreenSaver");
+        return Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder, "run-*.log").Select(x => File.ReadAllText(x))) : "";
+    }
+
+    internal static void WaitForLog(string data, string text)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!RunLog(data).Contains(text)) { Assert.True(clock.Elapsed.TotalSeconds < 60, "No \"" + text + "\" in the run log."); Thread.Sleep(200); }
+    }
+
+    /// <summary>
+    /// Whether a Chromium process still uses the data folder for its user data.
+    /// </summary>
+    internal static bool ChromiumRuns(string data) => Directory.GetDirectories("/proc").Any(process =>
+    {
+        try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains("--user-data-dir=" + data); }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
+    });
 
     /// <summary>
     /// Waits for a window whose title matches the pattern and presses Return in it. Mono writes
     /// WM_NAME, which xdotool matches, as Latin-1, so the patterns leave out non-ASCII letters.
     /// </summary>
-    internal static void Answer(string pattern) => XDoTool("search", "--sync", "--name", "^Sparresan .*" + pattern, "windowfocus", "--sync", "key", "Return");
+    internal static void Answer(string pattern) => Press(pattern, "Return");
+
+    internal static void Press(string pattern, string key) => XDoTool("search", "--sync", "--name", "^Sparresan .*" + pattern, "windowfocus", "--sync", "key", key);
 
     internal static void XDoTool(params string[] args)
     {
