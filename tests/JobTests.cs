@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
@@ -76,6 +78,43 @@ public class JobTests
         Assert.True(saver.WaitForExit(30000));
         Assert.Equal(0, saver.ExitCode);
         Assert.Contains("escape window", RunLog(data));
+        Assert.False(ChromiumRuns(data));
+    }
+
+    [Fact]
+    public void FullScreenEndsOnAMouseMoveAfterItIsReady()
+    {
+        string data = RuleTests.TempDirectory();
+        XDoTool("mousemove", "600", "500");
+        using var saver = Start(data, "/s");
+        WaitForLog(data, " ready WebView2=");
+        Thread.Sleep(2000);
+        Assert.False(saver.HasExited);
+        XDoTool("mousemove_relative", "20", "0");
+        Assert.True(saver.WaitForExit(30000));
+        Assert.Equal(0, saver.ExitCode);
+        Assert.Contains("input poll", RunLog(data));
+        Assert.False(ChromiumRuns(data));
+    }
+
+    [Fact]
+    public void PreviewLivesInTheHostWindowUntilItIsGone()
+    {
+        string data = RuleTests.TempDirectory();
+        using (var missing = Start(data, "/p", "1")) { Assert.True(missing.WaitForExit(30000)); Assert.Equal(2, missing.ExitCode); }
+        var host = new Form { ClientSize = new Size(400, 300) };
+        host.Show(); Application.DoEvents();
+        using var saver = Start(data, "/p:" + host.Handle);
+        WaitForLog(data, " ready WebView2=");
+        Thread.Sleep(500);
+        var tree = Process.Start(new ProcessStartInfo("xwininfo", "-tree -stats -id " + host.Handle) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        string text = tree.StandardOutput.ReadToEnd();
+        // The saver's window is the host's child, at its origin and of its size.
+        string size = Regex.Match(text, @"Width: (\d+)").Groups[1].Value + "x" + Regex.Match(text, @"Height: (\d+)").Groups[1].Value;
+        Assert.Matches(@"\n\s+0x[0-9a-f]+ ""Sparresan [^\n]*\)\s+" + size + @"\+0\+0", text);
+        host.Dispose(); Application.DoEvents();
+        Assert.True(saver.WaitForExit(30000));
+        Assert.Equal(0, saver.ExitCode);
         Assert.False(ChromiumRuns(data));
     }
 
