@@ -14,7 +14,7 @@ namespace Microsoft.Web.WebView2.Core
     public enum CoreWebView2WebResourceContext { All }
     public enum CoreWebView2CapturePreviewImageFormat { Png }
     public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
-    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted, OperationCanceled }
+    public enum CoreWebView2WebErrorStatus { Unknown, ConnectionAborted }
 
     public sealed class CoreWebView2EnvironmentOptions;
 
@@ -302,6 +302,7 @@ namespace Microsoft.Web.WebView2.WinForms
                     var image = Image.FromStream(new MemoryStream(await core.Frame()));
                     await Raise(() => { frame?.Dispose(); frame = image; Invalidate(); });
                 }
+                // A frame lost while Chromium resizes, navigates or closes is skipped.
                 catch (Exception) { }
                 await Task.Delay(100);
             }

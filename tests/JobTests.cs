@@ -24,14 +24,16 @@ public class JobTests
         using (var form = new SettingsForm(new SettingsStore(path, defaults), new AppLanguage("en"), icon))
         {
             form.Show(); Application.DoEvents();
+            Control Find(string name) => form.Controls.Find(name, true)[0];
+            void Type() { foreach (var (name, text) in new[] { ("monthly", "2500"), ("initial", "1"), ("start_age", "40"), ("annual", "-3.5") }) Find(name).Text = text; }
             Assert.DoesNotContain(Texts(form), text => text.Contains("could not be read"));
-            foreach (var (name, text) in new[] { ("monthly", "2500"), ("initial", "1"), ("start_age", "40"), ("annual", "-3.5") }) form.Controls.Find(name, true)[0].Text = text;
-            form.Controls.Find("reset", true)[0].Select(); ((Button)form.Controls.Find("reset", true)[0]).PerformClick();
-            Assert.Equal(defaults.Monthly, (double)((NumericUpDown)form.Controls.Find("monthly", true)[0]).Value);
-            Assert.Equal(defaults.StartAge, (int)((NumericUpDown)form.Controls.Find("start_age", true)[0]).Value);
+            Type();
+            ((Button)Find("reset")).PerformClick();
+            Assert.Equal(defaults.Monthly, (double)((NumericUpDown)Find("monthly")).Value);
+            Assert.Equal(defaults.StartAge, (int)((NumericUpDown)Find("start_age")).Value);
             Assert.False(File.Exists(path));
-            foreach (var (name, text) in new[] { ("monthly", "2500"), ("initial", "1"), ("start_age", "40"), ("annual", "-3.5") }) form.Controls.Find(name, true)[0].Text = text;
-            ((Button)form.Controls.Find("save", true)[0]).PerformClick();
+            Type();
+            ((Button)Find("save")).PerformClick();
             Assert.Equal(DialogResult.OK, form.DialogResult);
         }
         Assert.Equal(new SettingsSnapshot(new SavingsSettings(2500, 1, 40, -3.5), SettingsStatus.Saved), new SettingsStore(path, defaults).Load());
@@ -75,10 +77,8 @@ public class JobTests
         using var saver = Start(data, "/test");
         WaitForLog(data, " ready WebView2=");
         Press(@"\(Escape to close\)$", "Escape");
-        Assert.True(saver.WaitForExit(30000));
-        Assert.Equal(0, saver.ExitCode);
+        EndsCleanly(saver, data);
         Assert.Contains("escape window", RunLog(data));
-        Assert.False(ChromiumRuns(data));
     }
 
     [Fact]
@@ -91,10 +91,8 @@ public class JobTests
         Thread.Sleep(2000);
         Assert.False(saver.HasExited);
         XDoTool("mousemove_relative", "20", "0");
-        Assert.True(saver.WaitForExit(30000));
-        Assert.Equal(0, saver.ExitCode);
+        EndsCleanly(saver, data);
         Assert.Contains("input poll", RunLog(data));
-        Assert.False(ChromiumRuns(data));
     }
 
     [Fact]
@@ -113,9 +111,7 @@ public class JobTests
         string size = Regex.Match(text, @"Width: (\d+)").Groups[1].Value + "x" + Regex.Match(text, @"Height: (\d+)").Groups[1].Value;
         Assert.Matches(@"\n\s+0x[0-9a-f]+ ""Sparresan [^\n]*\)\s+" + size + @"\+0\+0", text);
         host.Dispose(); Application.DoEvents();
-        Assert.True(saver.WaitForExit(30000));
-        Assert.Equal(0, saver.ExitCode);
-        Assert.False(ChromiumRuns(data));
+        EndsCleanly(saver, data);
     }
 
     [Fact]
@@ -162,7 +158,7 @@ public class JobTests
     /// <summary>
     /// Starts the built program as a user would, with its data folder in the given directory.
     /// </summary>
-    internal static Process Start(string data, params string[] args)
+    private static Process Start(string data, params string[] args)
     {
         if (!args[0].EndsWith(".exe")) args = [Program, .. args];
         var info = new ProcessStartInfo("mono", string.Join(" ", args.Select(x => "\"" + x + "\""))) { UseShellExecute = false };
@@ -170,22 +166,29 @@ public class JobTests
         return Process.Start(info)!;
     }
 
-    internal static string RunLog(string data)
+    private static string RunLog(string data)
     {
         string folder = Path.Combine(data, "NormeRel", "SparresanScreenSaver");
         return Directory.Exists(folder) ? string.Concat(Directory.GetFiles(folder, "run-*.log").Select(x => File.ReadAllText(x))) : "";
     }
 
-    internal static void WaitForLog(string data, string text)
+    private static void WaitForLog(string data, string text)
     {
         var clock = Stopwatch.StartNew();
         while (!RunLog(data).Contains(text)) { Assert.True(clock.Elapsed.TotalSeconds < 60, "No \"" + text + "\" in the run log."); Thread.Sleep(200); }
     }
 
     /// <summary>
-    /// Whether a Chromium process still uses the data folder for its user data.
+    /// The program ends with 0 and no Chromium process uses its data folder any more.
     /// </summary>
-    internal static bool ChromiumRuns(string data) => Directory.GetDirectories("/proc").Any(process =>
+    private static void EndsCleanly(Process saver, string data)
+    {
+        Assert.True(saver.WaitForExit(30000));
+        Assert.Equal(0, saver.ExitCode);
+        Assert.False(ChromiumRuns(data));
+    }
+
+    private static bool ChromiumRuns(string data) => Directory.GetDirectories("/proc").Any(process =>
     {
         try { return File.ReadAllText(Path.Combine(process, "cmdline")).Contains("--user-data-dir=" + data); }
         catch (IOException) { return false; }
@@ -196,11 +199,11 @@ public class JobTests
     /// Waits for a window whose title matches the pattern and presses Return in it. Mono writes
     /// WM_NAME, which xdotool matches, as Latin-1, so the patterns leave out non-ASCII letters.
     /// </summary>
-    internal static void Answer(string pattern) => Press(pattern, "Return");
+    private static void Answer(string pattern) => Press(pattern, "Return");
 
-    internal static void Press(string pattern, string key) => XDoTool("search", "--sync", "--name", "^Sparresan .*" + pattern, "windowfocus", "--sync", "key", key);
+    private static void Press(string pattern, string key) => XDoTool("search", "--sync", "--name", "^Sparresan .*" + pattern, "windowfocus", "--sync", "key", key);
 
-    internal static void XDoTool(params string[] args)
+    private static void XDoTool(params string[] args)
     {
         var info = new ProcessStartInfo("xdotool", string.Join(" ", args.Select(x => "\"" + x + "\""))) { UseShellExecute = false };
         using var tool = Process.Start(info)!;

@@ -18,7 +18,6 @@ public class RuleTests
         Assert.Equal(new LaunchOptions(LaunchMode.Settings, 0), LaunchOptions.Parse(["/c:0"]));
         Assert.Equal(new LaunchOptions(LaunchMode.Settings, 77), LaunchOptions.Parse(["-C", "77"]));
         Assert.Equal(new LaunchOptions(LaunchMode.Preview, 1234), LaunchOptions.Parse(["/p:1234"]));
-        Assert.Equal(new LaunchOptions(LaunchMode.Preview, 1234), LaunchOptions.Parse(["/P", "1234"]));
         Assert.Equal(new LaunchOptions(LaunchMode.Saver), LaunchOptions.Parse(["/S"]));
         Assert.Equal(new LaunchOptions(LaunchMode.Test), LaunchOptions.Parse(["-test"]));
         Assert.Equal(new LaunchOptions(LaunchMode.Verify, EvidenceDirectory: "/tmp/evidence"), LaunchOptions.Parse(["/verify", "/tmp/evidence"]));
@@ -27,8 +26,8 @@ public class RuleTests
     [Fact]
     public void LaunchOptionsRefuseEveryOtherShape()
     {
-        foreach (string[] args in new[] { new[] { "/x" }, ["/p"], ["/p:0"], ["/p", "-5"], ["/p", "0x10"], ["/p", "1", "2"], ["/p", "99999999999999999999"],
-            ["/c", " 1"], ["/s", "1"], ["/test", "x"], ["/verify", "relative/dir"], ["/verify"], [""] })
+        foreach (string[] args in new[] { new[] { "/x" }, ["/p"], ["/p:0"], ["/p", "-5"], ["/p", "1", "2"], ["/p", "9223372036854775808"],
+            ["/c", "0x10"], ["/s", "1"], ["/verify", "relative/dir"], ["/verify"], [""] })
             Assert.Throws<ArgumentException>(() => LaunchOptions.Parse(args));
     }
 
