@@ -207,6 +207,8 @@ public class JobTests
     {
         var info = new ProcessStartInfo("xdotool", string.Join(" ", args.Select(x => "\"" + x + "\""))) { UseShellExecute = false };
         using var tool = Process.Start(info)!;
-        Assert.True(tool.WaitForExit(30000), "xdotool " + string.Join(" ", args));
+        if (tool.WaitForExit(30000)) return;
+        tool.Kill();
+        Assert.Fail("xdotool " + string.Join(" ", args));
     }
 }
