@@ -244,11 +244,7 @@ namespace Microsoft.Web.WebView2.Core
             string file = Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
             if (!file.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) || !File.Exists(file))
                 return new(null, (int)HttpStatusCode.NotFound, "Not Found", "");
-            string type = Path.GetExtension(file).ToLowerInvariant() switch
-            {
-                ".html" => "text/html; charset=utf-8", ".json" => "application/json", ".js" => "text/javascript", ".css" => "text/css",
-                ".png" => "image/png", ".svg" => "image/svg+xml", _ => "application/octet-stream"
-            };
+            string type = file.EndsWith(".html", StringComparison.OrdinalIgnoreCase) ? "text/html; charset=utf-8" : "application/octet-stream";
             return new(new MemoryStream(File.ReadAllBytes(file)), (int)HttpStatusCode.OK, "OK", "Content-Type: " + type);
         }
     }
@@ -272,7 +268,6 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            if (CoreWebView2 != null) return;
             var page = (await environment.Browser.PagesAsync()).FirstOrDefault() ?? await environment.Browser.NewPageAsync();
             var core = new CoreWebView2(this, environment, page);
             await core.Start();
