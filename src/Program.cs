@@ -13,9 +13,9 @@ internal static class Program
         // Held for the whole process lifetime so other processes can tell an instance is running.
         using var runningInstance = new Mutex(false, @"Local\NormeRel.SparresanScreenSaver.Running");
         // While the setup mutex exists, every launch mode quits with 1 before doing anything.
-        if (Mutex.TryOpenExisting(@"Local\NormeRel.SparresanScreenSaver.Setup", out var settingsInstance))
+        if (Mutex.TryOpenExisting(@"Local\NormeRel.SparresanScreenSaver.Setup", out var setupInstance))
         {
-            settingsInstance.Dispose();
+            setupInstance.Dispose();
             return 1;
         }
         var language = AppLanguage.Read(AppContext.BaseDirectory, System.Globalization.CultureInfo.CurrentUICulture);
