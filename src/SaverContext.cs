@@ -160,7 +160,7 @@ internal sealed class SaverContext : ApplicationContext
             core.IsMuted = true;
             // The host name only maps the content folder, and Deny keeps other origins from
             // loading those files.
-            core.SetVirtualHostNameToFolderMapping("sparresan.invalid", content, CoreWebView2HostResourceAccessKind.Deny);
+            core.SetVirtualHostNameToFolderMapping(ContentPolicy.Host, content, CoreWebView2HostResourceAccessKind.Deny);
             core.NavigationStarting += (_, e) =>
             {
                 if (!ContentPolicy.Allowed(e.Uri)) { blockedNavigations.Add(e.NavigationId); e.Cancel = true; Write("blocked navigation"); }
@@ -204,7 +204,7 @@ internal sealed class SaverContext : ApplicationContext
             await core.AddScriptToExecuteOnDocumentCreatedAsync(
                 $"window.sparresanNativeSettings=Object.freeze({JsonSerializer.Serialize(savings)});" +
                 $"window.sparresanNativeSettingsStatus={JsonSerializer.Serialize(savingsStatus.ToString())};");
-            core.Navigate($"https://sparresan.invalid/index.html?mode={options.Mode.ToString().ToLowerInvariant()}&lang={language.Code}");
+            core.Navigate($"https://{ContentPolicy.Host}/index.html?mode={options.Mode.ToString().ToLowerInvariant()}&lang={language.Code}");
             if (options.Mode == LaunchMode.Verify) await Verify();
         }
         catch (Exception error) { if (!stopping) Fail("startup " + error.GetType().Name + ": " + error.Message); }
@@ -229,7 +229,7 @@ internal sealed class SaverContext : ApplicationContext
     }
 
     private async Task<JsonElement> Eval(string script)
-        => JsonSerializer.Deserialize<JsonElement>(await browser.CoreWebView2!.ExecuteScriptAsync(script))!;
+        => JsonSerializer.Deserialize<JsonElement>(await browser.CoreWebView2!.ExecuteScriptAsync(script));
 
     private async Task Verify()
     {
@@ -243,28 +243,21 @@ internal sealed class SaverContext : ApplicationContext
             {
                 var result = await Eval("window.sparresanSaver.seek(" + time.ToString(CultureInfo.InvariantCulture) + ")");
                 evidence.Add(result);
-                var state = result.GetProperty("settings");
                 // Records compare by value, so any field the renderer changed or dropped breaks
                 // equality.
-                if (JsonSerializer.Deserialize<SavingsSettings>(state.GetRawText()) != savings)
+                if (JsonSerializer.Deserialize<SavingsSettings>(result.GetProperty("settings").GetRawText()) != savings)
                     throw new InvalidOperationException("Renderer savings parameters differ from the native snapshot.");
-                state = result.GetProperty("settingsStatus");
-                if (state.GetString() != savingsStatus.ToString())
+                if (result.GetProperty("settingsStatus").GetString() != savingsStatus.ToString())
                     throw new InvalidOperationException("Renderer settings status differs from the native snapshot.");
-                state = result.GetProperty("language");
-                if (state.GetString() != language.Code) throw new InvalidOperationException("Renderer language differs from the installed preference.");
-                state = result.GetProperty("documentLanguage");
-                if (state.GetString() != language.Code) throw new InvalidOperationException("Renderer language differs from the installed preference.");
-                state = result.GetProperty("capital");
+                if (result.GetProperty("language").GetString() != language.Code) throw new InvalidOperationException("Renderer language differs from the installed preference.");
+                if (result.GetProperty("documentLanguage").GetString() != language.Code) throw new InvalidOperationException("Renderer language differs from the installed preference.");
                 // English expects amounts like "1 000 SEK", Swedish "1 000 kr"; a null value also
                 // fails the check.
-                if (state.GetString()?.EndsWith(language.English ? " SEK" : " kr", StringComparison.Ordinal) != true)
+                if (result.GetProperty("capital").GetString()?.EndsWith(language.English ? " SEK" : " kr", StringComparison.Ordinal) != true)
                     throw new InvalidOperationException("Currency presentation changed or lost its unit.");
-                state = result.GetProperty("textFits");
-                if (state.EnumerateObject().Any(x => !x.Value.GetBoolean()))
+                if (result.GetProperty("textFits").EnumerateObject().Any(x => !x.Value.GetBoolean()))
                     throw new InvalidOperationException("An amount overlaps its allocated text area.");
-                state = result.GetProperty("stable");
-                if (!state.GetBoolean() || result.GetProperty("parts").GetInt32() != 5)
+                if (!result.GetProperty("stable").GetBoolean() || result.GetProperty("parts").GetInt32() != 5)
                     throw new InvalidOperationException("Figurens identitet eller antal delar ändrades.");
                 // The short delay gives the seeked frame time to paint before the screenshot is
                 // taken.
