@@ -1,7 +1,5 @@
 namespace Sparresan.ScreenSaver;
 
-using System.Windows.Forms;
-
 /// <summary>
 /// Selects which of the listed startup behaviours the program runs.
 /// </summary>
